@@ -26,8 +26,7 @@ namespace Subassembly
                 shouldRecreate = true;
             else
             {
-                // With an existing DLL but no template, construction returns early, leaving every
-                // method handle and the instance null.
+                // With an existing DLL but no template, the existing DLL is loaded as it is.
                 if (System.IO.File.Exists(templatePath))
                 {
                     System.DateTime proxyLTW = System.IO.File.GetLastWriteTime(proxyDLLPath);
@@ -37,8 +36,6 @@ namespace Subassembly
                     if (proxyLTW < templateLTW)
                         shouldRecreate = true;
                 }
-                else
-                    return;
             }
 
             if (shouldRecreate)
@@ -70,8 +67,8 @@ namespace Subassembly
 
         static void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction failure is swallowed, leaving the fields that were
-            // not yet set null.
+            // Any load, lookup or construction failure is thrown on out of the static constructor,
+            // so later use of this class raises TypeInitializationException that holds the cause.
             try
             {
                 System.Reflection.Assembly proxyAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
@@ -89,6 +86,7 @@ namespace Subassembly
             }
             catch (System.Exception)
             {
+                throw;
             }
         }
 
@@ -103,14 +101,14 @@ namespace Subassembly
                 var compilerResult = csProvider.CompileAssemblyFromSource(codeCompilerParams, sourceCodes);
                 if (compilerResult.Errors.HasErrors)
                 {
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + compilerResult.Errors.ToString());
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + System.Environment.NewLine + string.Join(System.Environment.NewLine, System.Linq.Enumerable.Cast<System.CodeDom.Compiler.CompilerError>(compilerResult.Errors)));
                 }
             }
         }
 
         public void Draw()
         {
-            // If initialization failed, the null method handle makes this throw
+            // If the template has no such method, the null method handle makes this throw
             // NullReferenceException.
             _DrawMethod.Invoke(_subassemblyProxy, null);
         }

@@ -90,7 +90,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AProxyWithoutTemplateLeavesEveryCallWithoutTarget()
+        public void AProxyWithoutTemplateIsLoadedAsItIs()
         {
             string folder = NewFolder();
             Start(folder);
@@ -98,8 +98,8 @@ namespace Tests
 
             var result = Start(folder, "Draw");
 
-            Assert.NotEqual(0, result.Item1);
-            Assert.Contains("NullReferenceException", result.Item2);
+            Assert.Equal(0, result.Item1);
+            Assert.Equal("Draw: " + Values, result.Item2.Trim());
         }
     }
 }
