@@ -69,25 +69,18 @@ namespace Subassembly
         {
             // Any load, lookup or construction failure is thrown on out of the static constructor,
             // so later use of this class raises TypeInitializationException that holds the cause.
-            try
-            {
-                System.Reflection.Assembly proxyAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
-                // The type name is fixed here; the template's placeholders do not change its
-                // namespace.
-                Type proxyClass = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Betonmulde", true);
+            System.Reflection.Assembly proxyAssembly = System.Reflection.Assembly.LoadFrom(dllFile);
+            // The type name is fixed here; the template's placeholders do not change its
+            // namespace.
+            Type proxyClass = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.Betonmulde", true);
 
-                // GetMethod throws if an overload exists, and returns null if the name is absent.
-                _DrawMethod = proxyClass.GetMethod("Draw");
-                _GetLogicalNamesMethod = proxyClass.GetMethod("GetLogicalNames");
-                _GetInputParametersMethod = proxyClass.GetMethod("GetInputParameters");
-                _GetOutputParametersMethod = proxyClass.GetMethod("GetOutputParameters");
+            // GetMethod throws if an overload exists, and returns null if the name is absent.
+            _DrawMethod = proxyClass.GetMethod("Draw");
+            _GetLogicalNamesMethod = proxyClass.GetMethod("GetLogicalNames");
+            _GetInputParametersMethod = proxyClass.GetMethod("GetInputParameters");
+            _GetOutputParametersMethod = proxyClass.GetMethod("GetOutputParameters");
 
-                _subassemblyProxy = System.Activator.CreateInstance(proxyClass);
-            }
-            catch (System.Exception)
-            {
-                throw;
-            }
+            _subassemblyProxy = System.Activator.CreateInstance(proxyClass);
         }
 
         static void CompileCodes(string sourceCodes, string[] assembliesReferenced, string outputDLLPath)
